@@ -1,0 +1,1 @@
+SELECT id, name FROM item WHERE name LIKE @name ORDER BY id;

@@ -1,0 +1,1 @@
+UPDATE item SET name = @name WHERE id = @id;
