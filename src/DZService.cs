@@ -85,10 +85,10 @@ namespace Service
 
 				_db.SystemCode = ConnectionString;
 				_db.DBCommandTimeOut = 10000;
-				_db.ConnectionOpen();
 
 				try
 				{
+					_db.ConnectionOpen();
 					_db.SelectData(dataset, string.Empty, spName, parameter);
 
 					using (MemoryStream stream = new MemoryStream())
@@ -99,7 +99,7 @@ namespace Service
 						compressor.Close();
 						stream.Seek(0, SeekOrigin.Begin);
 
-						return Convert.ToBase64String(stream.GetBuffer());
+						return Convert.ToBase64String(stream.ToArray());
 					}
 				}
 				finally
@@ -146,10 +146,10 @@ namespace Service
 
 				_db.SystemCode = ConnectionString;
 				_db.DBCommandTimeOut = 10000;
-				_db.ConnectionOpen();
 
 				try
 				{
+					_db.ConnectionOpen();
 					_db.SelectData(dataset, tableName, spName, parameter);
 
 					using (MemoryStream stream = new MemoryStream())
@@ -160,7 +160,7 @@ namespace Service
 						compressor.Close();
 						stream.Seek(0, SeekOrigin.Begin);
 
-						return Convert.ToBase64String(stream.GetBuffer(), Base64FormattingOptions.InsertLineBreaks);
+						return Convert.ToBase64String(stream.ToArray(), Base64FormattingOptions.InsertLineBreaks);
 					}
 				}
 				finally
@@ -197,10 +197,10 @@ namespace Service
 
 				_db.SystemCode = ConnectionString;
 				_db.DBCommandTimeOut = 10000;
-				_db.ConnectionOpen();
 
 				try
 				{
+					_db.ConnectionOpen();
 					return _db.SelectData(dataset, tableName, spName, parameter);
 				}
 				finally
@@ -235,11 +235,11 @@ namespace Service
 				DatabaseProcess _db = new DatabaseProcess();
 
 				_db.SystemCode = ConnectionString;
-				_db.ConnectionOpen();
 				_db.SetParameters += _db_SetParameters;
 
 				try
 				{
+					_db.ConnectionOpen();
 					return _db.SaveData(insertSP, deleteSP, updateSP, parameter);
 				}
 				finally
@@ -275,10 +275,10 @@ namespace Service
 				DatabaseProcess _db = new DatabaseProcess();
 
 				_db.SystemCode = ConnectionString;
-				_db.ConnectionOpen();
 
 				try
 				{
+					_db.ConnectionOpen();
 					for (int i = 0; i <= sp.Length - 1; i++)
 					{
 						_db.SelectData(dataset, tableName, sp[i], parameter[i]);
@@ -317,11 +317,11 @@ namespace Service
 
 			try
 			{
-				_db.ConnectionOpen();
 				_db.SetParameters += _db_SetParameters;
 
 				try
 				{
+					_db.ConnectionOpen();
 					for (int i = 0; i < saveDataParameterType.Length; i++)
 					{
 						_db.SaveData(saveDataParameterType[i].InsertSP, saveDataParameterType[i].DeleteSP, saveDataParameterType[i].UpdateSP, saveDataParameterType[i].XmlParameter);
@@ -360,10 +360,10 @@ namespace Service
 
 			try
 			{
-				_db.ConnectionOpen();
 
 				try
 				{
+					_db.ConnectionOpen();
 					return _db.Execute(ExecuteSP, parameter);
 				}
 				finally
@@ -397,10 +397,10 @@ namespace Service
 
 			try
 			{
-				_db.ConnectionOpen();
 
 				try
 				{
+					_db.ConnectionOpen();
 					return _db.ExecuteOut(ExecuteSP, ref parameter);
 				}
 				finally
@@ -432,10 +432,10 @@ namespace Service
 
 			try
 			{
-				_db.ConnectionOpen();
 
 				try
 				{
+					_db.ConnectionOpen();
 					return _db.SaveDataOut(insertSP, deleteSP, updateSP, ref parameter);
 				}
 				finally
