@@ -11,7 +11,6 @@ using System.Linq;
 using System.ServiceModel;
 using System.ServiceModel.Activation;
 using System.Text;
-using System.Transactions;
 using System.Web;
 
 namespace Service
@@ -59,11 +58,11 @@ namespace Service
 							break;
 						}
 						else
-							strMessage.Append("\r\n" + ed.Message.ToString());
+							strMessage.Append("\r\n" + ed.Message);
 					}
 					catch (Exception e2)
 					{
-						strMessage.Append("\r\n" + e2.Message.ToString());
+						strMessage.Append("\r\n" + e2.Message);
 					}
 				}
 				else
@@ -230,8 +229,6 @@ namespace Service
 		{
 			try
 			{
-				Transaction tr = Transaction.Current;
-
 				DatabaseProcess _db = new DatabaseProcess();
 
 				_db.SystemCode = ConnectionString;
@@ -310,8 +307,6 @@ namespace Service
 		[OperationBehavior(TransactionScopeRequired = true)]
 		public override int SaveDatas(SaveDataParameterType[] saveDataParameterType)
 		{
-			Transaction tr = Transaction.Current;
-
 			DatabaseProcess _db = new DatabaseProcess();
 			_db.SystemCode = ConnectionString;
 
@@ -353,8 +348,6 @@ namespace Service
 		[OperationBehavior(TransactionScopeRequired = true)]
 		public override int Execute(string ExecuteSP, string parameter)
 		{
-			Transaction tr = Transaction.Current;
-
 			DatabaseProcess _db = new DatabaseProcess();
 			_db.SystemCode = ConnectionString;
 
@@ -390,8 +383,6 @@ namespace Service
 		[OperationBehavior(TransactionScopeRequired = true)]
 		public override int ExecuteOut(string ExecuteSP, ref string parameter)
 		{
-			Transaction tr = Transaction.Current;
-
 			DatabaseProcess _db = new DatabaseProcess();
 			_db.SystemCode = ConnectionString;
 
