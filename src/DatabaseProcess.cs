@@ -27,12 +27,12 @@ namespace GARTAREX.Library
 
 		public void ConnectionClose()
 		{
-			connection.Close();
+			connection?.Close();
 		}
 
 		public void Dispose()
 		{
-			connection.Dispose();
+			connection?.Dispose();
 		}
 
 		public int SelectData(DataSet dataset, string tableName, string spName, string parameter)
